@@ -33,7 +33,7 @@ internal sealed class App : Application
                     {
                         UserState.SelectSettings(useLegacy);
                         var main = new MainWindow(
-                            autoRun: false);
+                            smoke: false);
                         desktop.MainWindow = main;
                         main.Show();
                         choice.Close();
@@ -48,7 +48,7 @@ internal sealed class App : Application
             else
             {
                 desktop.MainWindow = new MainWindow(
-                    autoRun: desktop.Args?.Contains("--smoke-test") == true);
+                    smoke: desktop.Args?.Contains("--smoke-test") == true);
             }
         }
         base.OnFrameworkInitializationCompleted();

@@ -112,8 +112,8 @@ internal sealed class UserState
         // Skipped when fresh settings were chosen, so that choice always keeps its own default
         // target.
         if (!profile.IsFreshSelected && appDir is not null &&
-            File.Exists(Path.Combine(appDir, "build", "game", "karpur")) &&
-            !File.Exists(Path.Combine(state.Target, "build", "game", "karpur")))
+            File.Exists(Install.Game(appDir)) &&
+            !File.Exists(Install.Game(state.Target)))
         {
             state.Target = appDir;
         }
