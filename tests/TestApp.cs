@@ -1,5 +1,6 @@
 using System.Diagnostics;
 using System.Runtime.CompilerServices;
+using System.Security.Cryptography;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Headless;
@@ -50,6 +51,34 @@ internal static class TestApp
                 folder = folder.Parent!;
             return folder.FullName;
         }
+    }
+
+    private static readonly Lazy<string> StandInAppDir = new(() =>
+    {
+        string folder = Temp();
+        using var python = Process.Start("python3", [Path.Combine(Repo, "stubs", "appdir.py"), folder]);
+        python.WaitForExit();
+        Assert.Equal(0, python.ExitCode);
+        return folder;
+    });
+
+    /// <summary>
+    /// Makes the stand-in AppDir's payload the one that the launcher finds, as in an AppImage.
+    /// </summary>
+    public static void UseAppDir() => Environment.SetEnvironmentVariable("APPDIR", StandInAppDir.Value);
+
+    /// <summary>
+    /// A user's base game, update and prod.keys, in a new folder.
+    /// </summary>
+    public static (string Base, string Update, string Keys) UserFiles()
+    {
+        string folder = Temp();
+        var files = (Path.Combine(folder, "violet base.xci"), Path.Combine(folder, "update 4.0.0.nsp"),
+            Path.Combine(folder, "prod.keys"));
+        File.WriteAllBytes(files.Item1, RandomNumberGenerator.GetBytes(4096));
+        File.WriteAllBytes(files.Item2, RandomNumberGenerator.GetBytes(2048));
+        File.WriteAllText(files.Item3, "header_key = 00112233445566778899aabbccddeeff\n");
+        return files;
     }
 
     /// <summary>
