@@ -77,7 +77,7 @@ internal static class Updates
     public static async Task<LinuxRelease?> Latest(CancellationToken token = default)
     {
         using HttpClient http = Client(TimeSpan.FromSeconds(25));
-        using HttpResponseMessage reply = await http.GetAsync("https://api.github.com/repos/example-owner/PokiNative/releases/latest", token);
+        using HttpResponseMessage reply = await http.GetAsync(Environment.GetEnvironmentVariable("VALTEREN_RELEASES_URL") ?? "https://api.github.com/repos/example-owner/PokiNative/releases/latest", token);
         if (reply.StatusCode == System.Net.HttpStatusCode.NotFound)
             return null;
         reply.EnsureSuccessStatusCode();
