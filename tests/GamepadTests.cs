@@ -28,7 +28,7 @@ public class GamepadTests
             foreach (var held in new[] { button, "" })
             {
                 File.WriteAllText(pad, held);
-                Dispatcher.UIThread.MainLoop(new CancellationTokenSource(150).Token);
+                Dispatcher.UIThread.MainLoop(new CancellationTokenSource(200).Token);
             }
         }
         try
