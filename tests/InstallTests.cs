@@ -11,7 +11,7 @@ public class InstallTests
     public async Task RunNamesTheFailureAndStopsOnCancel()
     {
         var error = await Assert.ThrowsAsync<IOException>(() =>
-            Install.Run("sh", ["-c", "echo first; echo last words >&2; exit 3"], Temp(), _ => { }));
+            Install.Run("sh", ["-c", "echo first >&2; echo last words >&2; exit 3"], Temp(), _ => { }));
         Assert.Contains("exit code 3", error.Message);
         Assert.EndsWith("last words", error.Message);
         using var cancel = new CancellationTokenSource(300);
