@@ -592,8 +592,9 @@ internal sealed class MainWindow : Window
     {
         var current = page.GetVisualDescendants().OfType<Control>().FirstOrDefault(c => c.IsFocused);
         // While a drop-down is open, up and down move its selection and confirm or back (48 = 16 |
-        // 32) close it. Every other input is swallowed.
-        if (current is ComboBox openCombo && openCombo.IsDropDownOpen)
+        // 32) close it. Every other input is swallowed. Focus is then inside the drop-down's popup,
+        // outside the page, so the open combo box is looked up on the page.
+        if (page.GetVisualDescendants().OfType<ComboBox>().FirstOrDefault(c => c.IsDropDownOpen) is { } openCombo)
         {
             if ((pressed & 1u) != 0 && openCombo.SelectedIndex > 0)
                 openCombo.SelectedIndex--;

@@ -15,7 +15,7 @@ public class GamepadTests
     private static extern int setenv(string name, string value, int overwrite);
 
     [AvaloniaFact]
-    public void DpadDownSelectsSetupAndConfirmEntersIt()
+    public void DpadDownSelectsSetupAndConfirmEntersItAndDrivesAnOpenDropDown()
     {
         string pad = Path.Combine(Temp(), "gamepad.txt");
         setenv("SDL_STUB_GAMEPAD", pad, 1);
@@ -40,6 +40,16 @@ public class GamepadTests
             Press("a");
             var focused = Assert.IsType<Button>(window.FocusManager!.GetFocusedElement());
             Assert.Equal("Browse …", focused.Content);
+
+            // Controls: an open drop-down takes down and confirm, and nothing else changes.
+            foreach (var button in new[] { "b", "dpdown", "dpdown", "a", "dpdown" })
+                Press(button);
+            var layout = Assert.IsType<ComboBox>(window.FocusManager!.GetFocusedElement());
+            var deck = Find<CheckBox>(window, c => c.Content as string == "Steam Deck controls");
+            bool? deckBefore = deck.IsChecked;
+            foreach (var button in new[] { "a", "dpdown", "a" })
+                Press(button);
+            Assert.Equal(("nintendo", false, deckBefore), (layout.SelectedItem, layout.IsDropDownOpen, deck.IsChecked));
         }
         finally
         {
