@@ -25,31 +25,30 @@ internal sealed class Ini(string path)
     }
 
     /// <summary>
-    /// A null value removes the key from the section. A new section is added at the end.
+    /// The key is changed where it stands, whatever its section, and a null value removes it. A
+    /// missing key is added to the section, and a missing section is added at the end.
     /// </summary>
     public void Set(string section, string key, string? value)
     {
+        int index = lines.FindIndex(line => Key(line) == key);
+        if (value == null)
+        {
+            lines.RemoveAll(line => Key(line) == key);
+            return;
+        }
+        if (index >= 0)
+        {
+            lines[index] = key + " = " + value;
+            return;
+        }
         int start = lines.FindIndex(line => line.Trim() == "[" + section + "]");
         if (start < 0)
         {
-            if (value == null)
-                return;
             lines.Add("[" + section + "]");
             start = lines.Count - 1;
         }
         int end = lines.FindIndex(start + 1, line => line.TrimStart().StartsWith('['));
-        if (end < 0)
-            end = lines.Count;
-        int index = lines.FindIndex(start + 1, end - start - 1, line => Key(line) == key);
-        if (value == null)
-        {
-            if (index >= 0)
-                lines.RemoveAt(index);
-        }
-        else if (index >= 0)
-            lines[index] = key + " = " + value;
-        else
-            lines.Insert(end, key + " = " + value);
+        lines.Insert(end < 0 ? lines.Count : end, key + " = " + value);
     }
 
     public void Save()

@@ -35,12 +35,17 @@ public class InstallTests
     }
 
     [Fact]
-    public void StandardStutterAndAnUnpatchedGameKeepOnlyTheirOwnKeys()
+    public void SavedSettingsKeepEachKeyOnceAndStandardStutterOnlyItsOwnKeys()
     {
         string root = Temp();
+        string file = Path.Combine(root, "build", "game", "valteren.ini");
+        Directory.CreateDirectory(Path.GetDirectoryName(file)!);
+        // A key outside the section that SaveSettings names is changed where it stands.
+        File.WriteAllText(file, "fps_limit = 45\n[display]\n");
         Install.SaveSettings(root, "30", "1280x800", false, "fsr", "mailbox", "off", false, "0", "switch", false,
             false, "standard", 80, "", false, true, true, "1", "1", "12", "0", "0", false, "1920x1080", "0", false);
-        var ini = new Ini(Path.Combine(root, "build", "game", "valteren.ini"));
+        var ini = new Ini(file);
+        Assert.Single(File.ReadAllLines(file), line => line.StartsWith("fps_limit"));
         Assert.Equal(("30", "0", null), (ini.Get("fps_limit"), ini.Get("core_lazy"), ini.Get("acquire_ahead")));
         Assert.Equal(("1", "window"), (ini.Get("fsr2"), ini.Get("fsr2_out")));
         Assert.Equal((null, null, null), (ini.Get("window_size"), ini.Get("output_res"), ini.Get("svhost_test")));
