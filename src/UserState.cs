@@ -124,6 +124,9 @@ internal sealed class UserState
     public void Save()
     {
         var file = FilePath;
+        // A copy that writes the shared settings first keeps them without being asked later.
+        if (!File.Exists(file) && file == LegacySettingsFile)
+            SelectSettings(true);
         Directory.CreateDirectory(Path.GetDirectoryName(file)!);
 
         // Writing to a sibling temp file and then replacing the target keeps a crash mid-write

@@ -72,14 +72,19 @@ public class WindowTests
     }
 
     [AvaloniaFact]
-    public void StartingFreshOpensTheMainWindowWithLauncherLocalSettings()
+    public void OnlyACopyFindingSharedSettingsOfAnotherIsAskedAndStartingFreshUsesLauncherLocalSettings()
     {
+        string? config = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
         string copy = Path.Combine(Temp(), "ValteRen-Linux-Launcher.AppImage");
-        Environment.SetEnvironmentVariable("APPIMAGE", copy);
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Temp());
+        Environment.SetEnvironmentVariable("APPIMAGE", Path.Combine(Temp(), "ValteRen-Linux-Launcher.AppImage"));
         using var desktop = new ClassicDesktopStyleApplicationLifetime { ShutdownMode = ShutdownMode.OnExplicitShutdown };
         try
         {
+            // The first copy finds no shared settings and writes them: it is not asked about them.
             new UserState { Base = "shared.xci" }.Save();
+            Assert.False(UserState.NeedsSettingsChoice);
+            Environment.SetEnvironmentVariable("APPIMAGE", copy);
             new App { ApplicationLifetime = desktop }.OnFrameworkInitializationCompleted();
             var choice = Assert.IsType<SettingsChoiceWindow>(desktop.MainWindow);
             Click(Button(choice, "No, start fresh"));
@@ -91,6 +96,7 @@ public class WindowTests
         }
         finally
         {
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", config);
             Environment.SetEnvironmentVariable("APPIMAGE", null);
         }
     }
