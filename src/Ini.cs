@@ -30,12 +30,12 @@ internal sealed class Ini(string path)
     /// </summary>
     public void Set(string section, string key, string? value)
     {
-        int index = lines.FindIndex(line => Key(line) == key);
         if (value == null)
         {
             lines.RemoveAll(line => Key(line) == key);
             return;
         }
+        int index = lines.FindIndex(line => Key(line) == key);
         if (index >= 0)
         {
             lines[index] = key + " = " + value;
