@@ -1277,6 +1277,10 @@ internal sealed class MainWindow : Window
             busy = false;
             foreach (var option in operations)
                 option.IsEnabled = true;
+            foreach (var field in packFields)
+                field.IsEnabled = true;
+            foreach (var input in inputs.Values)
+                input.IsEnabled = true;
         }
     }
 
@@ -1388,6 +1392,10 @@ internal sealed class MainWindow : Window
             busy = false;
             foreach (var option in operations)
                 option.IsEnabled = true;
+            foreach (var field in packFields)
+                field.IsEnabled = true;
+            foreach (var input in inputs.Values)
+                input.IsEnabled = true;
             cancel.IsVisible = false;
             progress.IsIndeterminate = false;
             // After a failure or cancellation, the progress bar stays visible with its last value.
