@@ -1980,7 +1980,7 @@ internal sealed class MainWindow : Window
                 Card(Stack(
                     Text("✓  Ready to play", 24, "#8CE3B5"),
                     Text("The game and launcher are installed. Use Play in Home or the PokiNative Launcher shortcut.", 14, "#C1B7D1"),
-                    Action("Play now", () => { ProcessGame(); return Task.CompletedTask; }, true))),
+                    Action("Play now", () => { StartGame(); return Task.CompletedTask; }, true))),
                 Card(details));
             return;
         }
