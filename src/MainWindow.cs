@@ -4,6 +4,7 @@ using Avalonia.Controls.Primitives;
 using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Layout;
+using Avalonia.LogicalTree;
 using Avalonia.Media;
 using Avalonia.Media.Imaging;
 using Avalonia.Platform;
@@ -382,7 +383,9 @@ internal sealed class MainWindow : Window
     {
         var stack = Stack(Text(eyebrow.ToUpperInvariant(), 12, "#B49CE1"), Text(title, 30));
         foreach (var child in children) stack.Children.Add(child);
-        // The old page's controls are discarded, so the controller frame is detached from them.
+        // The old page's controls are discarded, so the controller frame is detached from them and
+        // their buttons leave operations.
+        operations.RemoveAll(o => !stack.IsLogicalAncestorOf(o));
         padCursorTarget = null;
         padCursor.IsVisible = false;
         page.Content = stack;
@@ -853,6 +856,7 @@ internal sealed class MainWindow : Window
         home.Children.Add(Card(Stack(Text("Your edition. Your PC.", 20),
             Text("Manage graphics, controller settings and saves from the sidebar.", 14, "#C1B7D1"),
             Action(installed ? "Repair installation" : "Set up installation", () => { Setup(); return Task.CompletedTask; }))));
+        operations.RemoveAll(o => !home.IsLogicalAncestorOf(o));
         page.Content = home;
     }
 
