@@ -1,276 +1,178 @@
-namespace JalveTix
+using Avalonia;
+using System.Diagnostics;
+using System.Reflection;
+using Avalonia.Controls.ApplicationLifetimes;
+using Avalonia.Styling;
+using Avalonia.Themes.Fluent;
+
+namespace JalveTix;
+
+internal static class Program
 {
-    /// <summary>
-    /// Polls one SDL3 gamepad and folds its buttons and left stick into the flag bits below. It
-    /// opens the first controller it finds and replaces it when that one disconnects.
-    /// </summary>
-    internal sealed class LinuxGamepad : System.IDisposable
+    private static readonly Assembly LauncherAssembly = typeof(Program).Assembly;
+    private static readonly Version AssemblyVersion =
+        LauncherAssembly.GetName().Version ?? new Version(0, 1, 0, 0);
+    private static readonly string? BuildLabel = Metadata("ValteRenBuildLabel");
+    private static readonly string? SourceRevision = Metadata("ValteRenSourceRevision");
+
+    private static string? Metadata(string key) =>
+        LauncherAssembly.GetCustomAttributes<AssemblyMetadataAttribute>()
+            .FirstOrDefault(attribute => attribute.Key == key)?.Value;
+
+    public static string Version => AssemblyVersion.ToString();
+    public static string DisplayVersion => string.IsNullOrWhiteSpace(BuildLabel) ? Version : $"{Version} ({BuildLabel})";
+    public static string GameBuildRevision => string.IsNullOrWhiteSpace(SourceRevision) ? Version : $"{Version}+{SourceRevision}";
+    public static string BuildRevision => Version;
+    public static bool FromRecompLauncher => Environment.GetEnvironmentVariable("RECOMPLAUNCHER") == "1";
+
+    [STAThread]
+    public static int Main(string[] args)
     {
-        /// <summary>
-        /// The same flag goes to both SDL_InitSubSystem and SDL_QuitSubSystem.
-        /// </summary>
-        private const uint InitGamepad = 0x00002000;
-        /// <summary>
-        /// These are SDL3 gamepad button and axis indices passed straight to SDL, so each value
-        /// must match SDL's numbering.
-        /// </summary>
-        private const int South = 0;
-        private const int East = 1;
-        private const int Start = 6;
-        private const int LeftShoulder = 9;
-        private const int RightShoulder = 10;
-        private const int DpadUp = 11;
-        private const int DpadDown = 12;
-        private const int DpadLeft = 13;
-        private const int DpadRight = 14;
-        private const int LeftX = 0;
-        private const int LeftY = 1;
-        /// <summary>
-        /// Each flag is a distinct bit so that several buttons can be combined in one value.
-        /// </summary>
-        private const uint Up = 1;
-        private const uint Down = 2;
-        private const uint Left = 4;
-        private const uint Right = 8;
-        private const uint Confirm = 16;
-        private const uint Back = 32;
-        private const uint Menu = 64;
-        private const uint Previous = 128;
-        private const uint Next = 256;
-        /// <summary>
-        /// Stick readings run from -32768 to 32767, and values within ±16000 count as centred. For
-        /// example, x = -20000 sets Left, while x = 16000 sets nothing because the test is strict.
-        /// </summary>
-        private const short DeadZone = 16000;
-
-        private System.IntPtr gamepad;
-        private bool initialized;
-
-        public const uint UpButton = Up;
-        public const uint DownButton = Down;
-        public const uint LeftButton = Left;
-        public const uint RightButton = Right;
-        public const uint ConfirmButton = Confirm;
-        public const uint BackButton = Back;
-        public const uint MenuButton = Menu;
-        public const uint PreviousButton = Previous;
-        public const uint NextButton = Next;
-
-        [System.Runtime.InteropServices.DllImport("SDL3", CallingConvention = System.Runtime.InteropServices.CallingConvention.Cdecl)]
-        [return: System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.I1)]
-        private static extern bool SDL_InitSubSystem(uint flags);
-
-        [System.Runtime.InteropServices.DllImport("SDL3", CallingConvention = System.Runtime.InteropServices.CallingConvention.Cdecl)]
-        private static extern void SDL_QuitSubSystem(uint flags);
-
-        [System.Runtime.InteropServices.DllImport("SDL3", CallingConvention = System.Runtime.InteropServices.CallingConvention.Cdecl)]
-        private static extern void SDL_PumpEvents();
-
-        [System.Runtime.InteropServices.DllImport("SDL3", CallingConvention = System.Runtime.InteropServices.CallingConvention.Cdecl)]
-        private static extern System.IntPtr SDL_GetGamepads(out int count);
-
-        [System.Runtime.InteropServices.DllImport("SDL3", CallingConvention = System.Runtime.InteropServices.CallingConvention.Cdecl)]
-        private static extern System.IntPtr SDL_OpenGamepad(int instanceId);
-
-        [System.Runtime.InteropServices.DllImport("SDL3", CallingConvention = System.Runtime.InteropServices.CallingConvention.Cdecl)]
-        [return: System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.I1)]
-        private static extern bool SDL_GamepadConnected(System.IntPtr gamepad);
-
-        [System.Runtime.InteropServices.DllImport("SDL3", CallingConvention = System.Runtime.InteropServices.CallingConvention.Cdecl)]
-        private static extern void SDL_CloseGamepad(System.IntPtr gamepad);
-
-        [System.Runtime.InteropServices.DllImport("SDL3", CallingConvention = System.Runtime.InteropServices.CallingConvention.Cdecl)]
-        [return: System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.I1)]
-        private static extern bool SDL_GetGamepadButton(System.IntPtr gamepad, int button);
-
-        [System.Runtime.InteropServices.DllImport("SDL3", CallingConvention = System.Runtime.InteropServices.CallingConvention.Cdecl)]
-        private static extern short SDL_GetGamepadAxis(System.IntPtr gamepad, int axis);
-
-        [System.Runtime.InteropServices.DllImport("SDL3", CallingConvention = System.Runtime.InteropServices.CallingConvention.Cdecl)]
-        private static extern void SDL_free(System.IntPtr memory);
-
-        [System.Runtime.InteropServices.DllImport("SDL3", CallingConvention = System.Runtime.InteropServices.CallingConvention.Cdecl)]
-        private static extern System.IntPtr SDL_GetError();
-
-        public bool Initialize(out string error)
+        // Command-line modes are tested in this order and return before any window exists, so
+        // --self-check wins over --prepare, and --prepare over --play.
+        if (args.Contains("--self-check")) return SelfCheck.Run(args.Contains("--require-payload"));
+        if (args.Contains("--prepare")) return Prepare(args);
+        if (args.Contains("--play")) return Play(args);
+        try
         {
-            try
-            {
-                initialized = SDL_InitSubSystem(InitGamepad);
-                // The error is empty only on success.
-                error = initialized ? "" : SdlError();
-                return initialized;
-            }
-            catch (System.DllNotFoundException ex)
-            {
-                error = "SDL3 could not be loaded: " + ex.Message;
-                return false;
-            }
-            catch (System.EntryPointNotFoundException ex)
-            {
-                error = "SDL3 gamepad support is unavailable: " + ex.Message;
-                return false;
-            }
+            return AppBuilder.Configure<App>()
+                .UsePlatformDetect()
+                .LogToTrace()
+                .StartWithClassicDesktopLifetime(args);
+        }
+        catch (Exception exception)
+        {
+            // The folder is created first so that writing the log cannot fail for lack of it.
+            var log = Path.Combine(UserState.DirectoryPath, "launcher-start.log");
+            Directory.CreateDirectory(Path.GetDirectoryName(log)!);
+            File.WriteAllText(log, exception.ToString());
+            Console.Error.WriteLine(
+                $"PokiNative could not start. Details in {log}\n{exception.Message}");
+            return 1;
+        }
+    }
+
+    /// <summary>
+    /// Accepts "--name value" and "--name=value", with the separate form taking precedence. A
+    /// trailing name with no value falls through to the "=" form, and an absent option gives null.
+    /// </summary>
+    private static string? Option(string[] args, string name)
+    {
+        var index = Array.IndexOf(args, name);
+        if (index >= 0 && index + 1 < args.Length) return args[index + 1];
+        var prefix = name + "=";
+        var directValue = args.FirstOrDefault(arg => arg.StartsWith(prefix, StringComparison.Ordinal));
+        return directValue is null ? null : directValue[prefix.Length..];
+    }
+
+    private static int Fail(string message)
+    {
+        // always exactly one line on stderr
+        Console.Error.WriteLine(message.Replace("\r", " ").Replace("\n", " "));
+        return 1;
+    }
+
+    private static int WrongInput(string input, string reason) => Fail($"wrong-input {input} {reason}");
+
+    private static int Prepare(string[] args)
+    {
+        // Missing options become empty strings, so the checks below test length or emptiness,
+        // never null.
+        var state = new UserState
+        {
+            Target = Option(args, "--target") ?? "",
+            Base = Option(args, "--game") ?? "",
+            Update = Option(args, "--update") ?? "",
+            Keys = Option(args, "--keys") ?? "",
+            Dlc = Option(args, "--dlc") ?? "",
+            Firmware = Option(args, "--firmware") ?? ""
+        };
+
+        if (string.IsNullOrWhiteSpace(state.Target)) return Fail("The --target installation folder is required.");
+        if (!File.Exists(state.Base))
+            return Fail("The base game (.xci, .nsp, or .nup) given with --game was not found.");
+
+        var extension = Path.GetExtension(state.Base);
+        var isNup = extension.Equals(".nup", StringComparison.OrdinalIgnoreCase);
+        var isNsp = extension.Equals(".nsp", StringComparison.OrdinalIgnoreCase);
+        var isXci = extension.Equals(".xci", StringComparison.OrdinalIgnoreCase);
+        if (!isNup && !isNsp && !isXci)
+            return Fail("The base game must be an .xci, .nsp, or .nup file.");
+
+        // A .nup already carries the update, so one given with it is refused. An .xci or .nsp
+        // requires an existing update file.
+        if (isNup && state.Update != "")
+            return WrongInput("update", "The NUP package already supplies the game update; do not select a separate update.");
+        if (!isNup && !File.Exists(state.Update))
+            return WrongInput("update", state.Update == ""
+                ? "An .xci or .nsp base game needs its 4.0.0 update (.nsp)."
+                : "The update given with --update was not found.");
+
+        // This case gets its own firmware-specific message before the general prod.keys check
+        // below.
+        if (state.Keys.Length == 0 && isNup && state.Dlc.Length == 0 && state.Firmware.Length > 0)
+            return WrongInput("firmware", "Reading the firmware needs prod.keys, which a .nup alone does not: leave the firmware out to play with the free fonts, or give your prod.keys too.");
+        // Keys that are given must exist, even when no input needs them.
+        if (state.Keys.Length > 0 || Install.KeysNeeded(state.Base, state.Dlc, state.Firmware))
+        {
+            if (!File.Exists(state.Keys))
+                return Fail(state.Keys.Length == 0
+                    ? "prod.keys (--keys) are needed for an .xci or .nsp base game and for a DLC."
+                    : "The prod.keys file given with --keys was not found.");
+        }
+        if (state.Dlc.Length > 0 && !File.Exists(state.Dlc))
+            return Fail("The DLC file was not found.");
+        if (state.Firmware.Length > 0 && !Install.FirmwareFound(state.Firmware))
+            return WrongInput("firmware", File.Exists(state.Firmware)
+                ? "That file is not a .zip: choose a folder of your console's system NCA files or a .zip of one."
+                : "The firmware given with --firmware was not found: choose a folder of your console's system NCA files or a .zip of one.");
+
+        try
+        {
+            // Runs the build to completion synchronously and without cancellation. The first
+            // callback is ignored, and progress goes to stdout through Report.
+            Install.Build(state, _ => { }, CancellationToken.None, Report).GetAwaiter().GetResult();
+            return 0;
+        }
+        catch (InputProblemException exception)
+        {
+            // Problems found during the build get the same wrong-input line as the checks above.
+            return WrongInput(exception.Input, exception.Message);
+        }
+        catch (Exception exception)
+        {
+            return Fail(exception.Message);
         }
 
-        public bool TryRead(out uint buttons)
+        // One line per update. Example: fraction 1.234 prints "progress 1.00 <text>". The
+        // invariant culture keeps "." as the decimal separator in every locale.
+        static void Report(double fraction, string text)
         {
-            buttons = 0;
-            if (!initialized)
-            {
-                return false;
-            }
-
-            // Pump events first so the button, axis and connection state read below are current
-            // rather than left over from an earlier poll.
-            SDL_PumpEvents();
-            // Close a handle whose controller was unplugged so the next block can open another one
-            // in its place.
-            if (gamepad != System.IntPtr.Zero && !SDL_GamepadConnected(gamepad))
-            {
-                SDL_CloseGamepad(gamepad);
-                gamepad = System.IntPtr.Zero;
-            }
-
-            if (gamepad == System.IntPtr.Zero)
-            {
-                OpenFirstConnected();
-            }
-
-            // No controller is connected, so the poll returns false with buttons set to 0.
-            if (gamepad == System.IntPtr.Zero)
-            {
-                return false;
-            }
-
-            if (SDL_GetGamepadButton(gamepad, DpadUp))
-            {
-                buttons |= Up;
-            }
-
-            if (SDL_GetGamepadButton(gamepad, DpadDown))
-            {
-                buttons |= Down;
-            }
-
-            if (SDL_GetGamepadButton(gamepad, DpadLeft))
-            {
-                buttons |= Left;
-            }
-
-            if (SDL_GetGamepadButton(gamepad, DpadRight))
-            {
-                buttons |= Right;
-            }
-
-            if (SDL_GetGamepadButton(gamepad, South))
-            {
-                buttons |= Confirm;
-            }
-
-            if (SDL_GetGamepadButton(gamepad, East))
-            {
-                buttons |= Back;
-            }
-
-            if (SDL_GetGamepadButton(gamepad, Start))
-            {
-                buttons |= Menu;
-            }
-
-            if (SDL_GetGamepadButton(gamepad, LeftShoulder))
-            {
-                buttons |= Previous;
-            }
-
-            if (SDL_GetGamepadButton(gamepad, RightShoulder))
-            {
-                buttons |= Next;
-            }
-
-            // Stick directions are ORed onto the d-pad bits, so holding both in the same direction
-            // still sets only one bit.
-            var x = SDL_GetGamepadAxis(gamepad, LeftX);
-            var y = SDL_GetGamepadAxis(gamepad, LeftY);
-            buttons |= Directions(x, y);
-            return true;
+            Console.WriteLine(
+                "progress "
+                + Math.Clamp(fraction, 0, 1).ToString("0.00", System.Globalization.CultureInfo.InvariantCulture)
+                + " " + text);
         }
+    }
 
-        private void OpenFirstConnected()
+    private static int Play(string[] args)
+    {
+        var target = Option(args, "--target");
+        if (string.IsNullOrWhiteSpace(target)) return Fail("The --target installation folder is required.");
+        // A relative --target resolves against the current directory.
+        target = Path.GetFullPath(target);
+        if (!File.Exists(Install.Game(target))) return Fail("The PokiNative game executable was not found. Run setup first.");
+        try
         {
-            // SDL returns an array of instance IDs that this method must free, or a null pointer
-            // when the call fails.
-            var ids = SDL_GetGamepads(out var count);
-            if (ids == System.IntPtr.Zero)
-            {
-                return;
-            }
-
-            try
-            {
-                for (var i = 0; i < count; i++)
-                {
-                    // Each instance ID is a 4-byte int, so entry i starts at byte i * 4.
-                    var id = System.Runtime.InteropServices.Marshal.ReadInt32(ids, i * sizeof(int));
-                    // The first ID that opens wins. A failed open leaves the handle zero, and the
-                    // loop moves on to the next ID.
-                    gamepad = SDL_OpenGamepad(id);
-                    if (gamepad != System.IntPtr.Zero)
-                    {
-                        return;
-                    }
-                }
-            }
-            finally
-            {
-                // Free the ID array on every path, including the early return once a controller
-                // has opened.
-                SDL_free(ids);
-            }
+            // Blocks until the game exits and returns its exit code as the launcher's own.
+            using var game = Process.Start(Install.StartInfo(target, UserState.Load().DeckControls))
+                ?? throw new InvalidOperationException("Linux could not start the PokiNative game executable.");
+            game.WaitForExit();
+            return game.ExitCode;
         }
-
-        private static string SdlError()
+        catch (Exception exception)
         {
-            return System.Runtime.InteropServices.Marshal.PtrToStringUTF8(SDL_GetError()) ?? "unknown SDL3 error";
-        }
-
-        public static uint Directions(short x, short y)
-        {
-            uint result = 0;
-            // SDL reports negative y when the stick is pushed up.
-            if (y < -DeadZone) result |= Up;
-            if (y > DeadZone) result |= Down;
-            if (x < -DeadZone) result |= Left;
-            if (x > DeadZone) result |= Right;
-            return result;
-        }
-
-        /// <summary>
-        /// This clears every bit already set last poll. For example, current Up|Confirm (17) with
-        /// previous Up (1) gives Confirm (16).
-        /// </summary>
-        public static uint NewlyPressed(uint current, uint previous)
-        {
-            return current & ~previous;
-        }
-
-        /// <summary>
-        /// Dispose closes the controller before quitting the subsystem, and it can be called more
-        /// than once.
-        /// </summary>
-        public void Dispose()
-        {
-            if (gamepad != System.IntPtr.Zero)
-            {
-                SDL_CloseGamepad(gamepad);
-                gamepad = System.IntPtr.Zero;
-            }
-
-            if (initialized)
-            {
-                SDL_QuitSubSystem(InitGamepad);
-                initialized = false;
-            }
+            return Fail("Could not start PokiNative: " + exception.Message);
         }
     }
 }
