@@ -15,10 +15,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
-using System.IO.Compression;
 using System.Linq;
-using System.Reflection;
-using System.Security.Cryptography;
 using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
@@ -230,13 +227,13 @@ internal sealed class MainWindow : Window
             Child = new ScrollViewer
             {
                 Content = sidebar,
-                HorizontalScrollBarVisibility = Avalonia.Controls.Primitives.ScrollBarVisibility.Disabled,
-                VerticalScrollBarVisibility = Avalonia.Controls.Primitives.ScrollBarVisibility.Auto
+                HorizontalScrollBarVisibility = ScrollBarVisibility.Disabled,
+                VerticalScrollBarVisibility = ScrollBarVisibility.Auto
             }
         });
         contentScroll.Content = page;
         contentScroll.Margin = new Thickness(32, 30, 32, 20);
-        contentScroll.HorizontalScrollBarVisibility = Avalonia.Controls.Primitives.ScrollBarVisibility.Disabled;
+        contentScroll.HorizontalScrollBarVisibility = ScrollBarVisibility.Disabled;
         Grid.SetColumn(contentScroll, 1);
         detailHost.Children.Add(contentScroll);
         Grid.SetColumn(padLayer, 1);
@@ -373,7 +370,7 @@ internal sealed class MainWindow : Window
                     using var image = new RenderTargetBitmap(
                         new PixelSize((int)Bounds.Width, (int)Bounds.Height), new Avalonia.Vector(96, 96));
                     image.Render(this);
-                    image.Save(System.IO.Path.Combine(Environment.CurrentDirectory, $"linux-launcher-{pageName}.png"));
+                    image.Save(Path.Combine(Environment.CurrentDirectory, $"linux-launcher-{pageName}.png"));
                 }
                 Close();
             };

@@ -1,9 +1,6 @@
 using Avalonia;
 using System.Diagnostics;
 using System.Reflection;
-using Avalonia.Controls.ApplicationLifetimes;
-using Avalonia.Styling;
-using Avalonia.Themes.Fluent;
 
 namespace JalveTix;
 

@@ -2,18 +2,9 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Layout;
 using Avalonia.Media;
-using Avalonia.Platform.Storage;
-using System.Buffers.Binary;
-using System.Collections.Concurrent;
-using System.IO.Compression;
 using System.Net.Http.Headers;
-using System.Reflection;
-using System.Runtime;
 using System.Security.Cryptography;
-using System.Net.Sockets;
-using System.Text;
 using System.Text.Json;
-using System.Text.Json.Nodes;
 
 namespace JalveTix;
 
