@@ -22,12 +22,12 @@ internal sealed class SettingsChoiceWindow : Window
         WindowStartupLocation = WindowStartupLocation.CenterOwner;
         Background = Brush.Parse("#14121F");
 
-        Button yes = new() { Content = "No, start fresh", Padding = new Thickness(18, 12), Background = Brush.Parse("#9C75F4"), Foreground = Brushes.White };
-        Button no = new() { Content = "Yes, use existing settings", Padding = new Thickness(18, 12), Background = Brush.Parse("#302A46"), Foreground = Brushes.White };
-        yes.Click += (_, _) => ChoiceMade?.Invoke(false);
-        no.Click += (_, _) => ChoiceMade?.Invoke(true);
+        Button fresh = new() { Content = "No, start fresh", Padding = new Thickness(18, 12), Background = Brush.Parse("#9C75F4"), Foreground = Brushes.White };
+        Button existing = new() { Content = "Yes, use existing settings", Padding = new Thickness(18, 12), Background = Brush.Parse("#302A46"), Foreground = Brushes.White };
+        fresh.Click += (_, _) => ChoiceMade?.Invoke(false);
+        existing.Click += (_, _) => ChoiceMade?.Invoke(true);
         StackPanel buttons = new() { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right, Spacing = 12 };
-        buttons.Children.Add(no); buttons.Children.Add(yes);
+        buttons.Children.Add(existing); buttons.Children.Add(fresh);
 
         StackPanel content = new() { Spacing = 18 };
         content.Children.Add(new TextBlock { Text = "Existing PokiNative launcher settings were found.", FontSize = 20, Foreground = Brushes.White, TextWrapping = TextWrapping.Wrap });
