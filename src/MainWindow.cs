@@ -396,7 +396,6 @@ internal sealed class MainWindow : Window
             navigation[index].Background = Brush.Parse(Scarlet() ? "#4A2635" : "#34284D");
     }
 
-    // Controller bits: 1 up, 2 down, 4 left, 8 right, 16 confirm, 32 back, 64 start, 128 previous, 256 next.
     private void PollGamepad()
     {
         if (gamepad == null)
@@ -422,8 +421,7 @@ internal sealed class MainWindow : Window
         }
         uint pressed = LinuxGamepad.NewlyPressed(snapshot, padHeld);
         var now = Environment.TickCount64;
-        // The four direction bits 1, 2, 4 and 8 together make the mask 15.
-        uint directions = snapshot & 15u;
+        uint directions = snapshot & (LinuxGamepad.UpButton | LinuxGamepad.DownButton | LinuxGamepad.LeftButton | LinuxGamepad.RightButton);
         // Auto-repeat for held directions: a fresh press schedules the first repeat 400 ms later,
         // and each repeat after that adds 130 ms. Holding down from t = 0 gives moves at 0, 400,
         // 530, 660 ms and so on. A repeat needs every direction held now to have been held on the
@@ -433,23 +431,23 @@ internal sealed class MainWindow : Window
             pressed |= directions;
             padRepeatAt = now + 130;
         }
-        else if ((pressed & 15u) != 0)
+        else if ((pressed & (LinuxGamepad.UpButton | LinuxGamepad.DownButton | LinuxGamepad.LeftButton | LinuxGamepad.RightButton)) != 0)
             padRepeatAt = now + 400;
         padHeld = snapshot;
         if (pressed == 0)
             return;
         // Start launches the game from anywhere and takes precedence over every other button
         // pressed in the same tick.
-        if ((pressed & 64u) != 0)
+        if ((pressed & LinuxGamepad.MenuButton) != 0)
         {
             RunControllerAction(StartGame);
             return;
         }
-        // 384 combines the previous (128) and next (256) bits, and next wins when both arrive
-        // together. These presses always leave the page and select a sidebar entry.
-        if ((pressed & 384u) != 0)
+        // Next wins when previous and next arrive together. These presses always leave the page
+        // and select a sidebar entry.
+        if ((pressed & (LinuxGamepad.PreviousButton | LinuxGamepad.NextButton)) != 0)
         {
-            int delta = (pressed & 256u) != 0 ? 1 : -1;
+            int delta = (pressed & LinuxGamepad.NextButton) != 0 ? 1 : -1;
             // Adding navigation.Count keeps the operand non-negative before the modulo. With 8
             // entries, index 0 and delta -1 give (0 - 1 + 8) % 8 = 7.
             padIndex = (padIndex + delta + navigation.Count) % navigation.Count;
@@ -468,14 +466,14 @@ internal sealed class MainWindow : Window
         // stands for the Play button on Home. With 8 entries, indexes run from 0 to 8, and 8
         // selects Play.
         int choiceCount = navigation.Count + 1;
-        if ((pressed & 1u) != 0)
+        if ((pressed & LinuxGamepad.UpButton) != 0)
             padIndex = (padIndex + choiceCount - 1) % choiceCount;
-        if ((pressed & 2u) != 0)
+        if ((pressed & LinuxGamepad.DownButton) != 0)
             padIndex = (padIndex + 1) % choiceCount;
-        // 3 is the up|down mask. Only vertical moves change the sidebar selection.
-        if ((pressed & 3u) != 0)
+        // Only vertical moves change the sidebar selection.
+        if ((pressed & (LinuxGamepad.UpButton | LinuxGamepad.DownButton)) != 0)
             ShowControllerSelection();
-        if ((pressed & 16u) == 0)
+        if ((pressed & LinuxGamepad.ConfirmButton) == 0)
             return;
         if (padIndex == navigation.Count)
         {
@@ -591,32 +589,32 @@ internal sealed class MainWindow : Window
     private void PadInPage(uint pressed)
     {
         var current = page.GetVisualDescendants().OfType<Control>().FirstOrDefault(c => c.IsFocused);
-        // While a drop-down is open, up and down move its selection and confirm or back (48 = 16 |
-        // 32) close it. Every other input is swallowed. Focus is then inside the drop-down's popup,
-        // outside the page, so the open combo box is looked up on the page.
+        // While a drop-down is open, up and down move its selection and confirm or back close it.
+        // Every other input is swallowed. Focus is then inside the drop-down's popup, outside the
+        // page, so the open combo box is looked up on the page.
         if (page.GetVisualDescendants().OfType<ComboBox>().FirstOrDefault(c => c.IsDropDownOpen) is { } openCombo)
         {
-            if ((pressed & 1u) != 0 && openCombo.SelectedIndex > 0)
+            if ((pressed & LinuxGamepad.UpButton) != 0 && openCombo.SelectedIndex > 0)
                 openCombo.SelectedIndex--;
-            if ((pressed & 2u) != 0 && openCombo.SelectedIndex < openCombo.Items.Count - 1)
+            if ((pressed & LinuxGamepad.DownButton) != 0 && openCombo.SelectedIndex < openCombo.Items.Count - 1)
                 openCombo.SelectedIndex++;
-            if ((pressed & 48u) != 0)
+            if ((pressed & (LinuxGamepad.ConfirmButton | LinuxGamepad.BackButton)) != 0)
                 openCombo.IsDropDownOpen = false;
             return;
         }
         // Back returns control to the sidebar without changing the selected page.
-        if ((pressed & 32u) != 0)
+        if ((pressed & LinuxGamepad.BackButton) != 0)
         {
             padInPage = false;
             if (padIndex < navigation.Count)
                 navigation[padIndex].Focus();
             return;
         }
-        uint directions = pressed & 15u;
+        uint directions = pressed & (LinuxGamepad.UpButton | LinuxGamepad.DownButton | LinuxGamepad.LeftButton | LinuxGamepad.RightButton);
         if (directions != 0)
         {
-            int horizontal = (directions & 8u) != 0 ? 1 : (directions & 4u) != 0 ? -1 : 0;
-            int vertical = (directions & 2u) != 0 ? 1 : (directions & 1u) != 0 ? -1 : 0;
+            int horizontal = (directions & LinuxGamepad.RightButton) != 0 ? 1 : (directions & LinuxGamepad.LeftButton) != 0 ? -1 : 0;
+            int vertical = (directions & LinuxGamepad.DownButton) != 0 ? 1 : (directions & LinuxGamepad.UpButton) != 0 ? -1 : 0;
             if (horizontal != 0 && current is Slider slider)
             {
                 // A horizontal press moves a slider by a twentieth of its range, at least 1. A
@@ -634,7 +632,7 @@ internal sealed class MainWindow : Window
             MoveControllerFocus(current, horizontal, vertical);
             return;
         }
-        if ((pressed & 16u) == 0 || current == null)
+        if ((pressed & LinuxGamepad.ConfirmButton) == 0 || current == null)
             return;
         // CheckBox is tested before Button because it is a Button subtype in Avalonia. Check boxes
         // are toggled directly instead of through a raised Click.

@@ -207,12 +207,12 @@ static class SelfCheck
                      "SDL3 gamepad runtime is next to the Linux launcher");
             // A button counts only when its bit is set in the first mask and clear in the second.
             // A button that stays held reports 0, so an action fires once per press.
-            Pass(LinuxGamepad.NewlyPressed(16u, 16u) == 0 &&
-                 LinuxGamepad.NewlyPressed(16u, 0) == 16u,
+            Pass(LinuxGamepad.NewlyPressed(LinuxGamepad.ConfirmButton, LinuxGamepad.ConfirmButton) == 0 &&
+                 LinuxGamepad.NewlyPressed(LinuxGamepad.ConfirmButton, 0) == LinuxGamepad.ConfirmButton,
                  "controller buttons activate once per press");
             // A stick value of magnitude 16000 is still inside the dead zone, while -16001
-            // produces direction bit 1.
-            Pass(LinuxGamepad.Directions(0, -16001) == 1u &&
+            // produces Up.
+            Pass(LinuxGamepad.Directions(0, -16001) == LinuxGamepad.UpButton &&
                  LinuxGamepad.Directions(16000, 0) == 0,
                  "left-stick navigation uses a dead zone");
             Pass(Install.Game(root).EndsWith(Path.Combine("build", "game", "valteren")), "native executable path");
