@@ -216,12 +216,12 @@ internal sealed class MainWindow : Window
             (_, e) => TrackPadCursor(e.Source as Control),
             RoutingStrategies.Direct | RoutingStrategies.Bubble);
 
-        var detailHost = new Grid
+        var root = new Grid
         {
             ColumnDefinitions = ColumnDefinitions.Parse("238,*"),
             RowDefinitions = RowDefinitions.Parse("*,Auto")
         };
-        detailHost.Children.Add(new Border
+        root.Children.Add(new Border
         {
             Background = Brush.Parse("#1B1728"),
             Child = new ScrollViewer
@@ -235,9 +235,9 @@ internal sealed class MainWindow : Window
         contentScroll.Margin = new Thickness(32, 30, 32, 20);
         contentScroll.HorizontalScrollBarVisibility = ScrollBarVisibility.Disabled;
         Grid.SetColumn(contentScroll, 1);
-        detailHost.Children.Add(contentScroll);
+        root.Children.Add(contentScroll);
         Grid.SetColumn(padLayer, 1);
-        detailHost.Children.Add(padLayer);
+        root.Children.Add(padLayer);
         padLayer.Children.Add(padCursor);
         cancel.Click += (_, _) => buildCancellation?.Cancel();
         var statusRow = new Grid
@@ -255,8 +255,8 @@ internal sealed class MainWindow : Window
         footer.Margin = new Thickness(270, 12, 32, 20);
         Grid.SetRow(footer, 1);
         Grid.SetColumnSpan(footer, 2);
-        detailHost.Children.Add(footer);
-        Content = detailHost;
+        root.Children.Add(footer);
+        Content = root;
         // Closing is refused while a build or pack runs. The message names whichever one is
         // running.
         Closing += (_, e) =>
@@ -863,8 +863,8 @@ internal sealed class MainWindow : Window
         try
         {
             var sprites = new Dictionary<(int Species, int Form), string>();
-            string inventory = Path.Combine(state.Target, "build", "game", "icons");
-            string catalog = Path.Combine(inventory, "catalog.txt");
+            string icons = Path.Combine(state.Target, "build", "game", "icons");
+            string catalog = Path.Combine(icons, "catalog.txt");
             // Each catalog.txt line holds three whitespace-separated fields: species, form and
             // sprite name. Malformed lines are skipped, and the first line for a given species and
             // form wins.
@@ -874,7 +874,7 @@ internal sealed class MainWindow : Window
                     var fields = line.Split(' ', StringSplitOptions.RemoveEmptyEntries);
                     if (fields.Length == 3 && int.TryParse(fields[0], out int species) &&
                         int.TryParse(fields[1], out int formIndex))
-                        sprites.TryAdd((species, formIndex), Path.Combine(inventory, fields[2] + ".png"));
+                        sprites.TryAdd((species, formIndex), Path.Combine(icons, fields[2] + ".png"));
                 }
             using var document = JsonDocument.Parse(File.ReadAllText(path));
             var row = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 10 };
@@ -1067,7 +1067,7 @@ internal sealed class MainWindow : Window
             packDlc = state.Dlc;
             packInitialized = true;
         }
-        var base_ = Pick("Base game (.xci or .nsp)", packBase, false, v => packBase = v, out var baseBox, "xci", "nsp");
+        var baseGame = Pick("Base game (.xci or .nsp)", packBase, false, v => packBase = v, out var baseBox, "xci", "nsp");
         var update = Pick("Update (.nsp)", packUpdate, false, v => packUpdate = v, out var updateBox, "nsp");
         var dlc = Pick("DLC (.nsp, optional)", packDlc, false, v => packDlc = v, out var dlcBox, "nsp");
         var output = Pick("Output NUP", packOutput, true, v => packOutput = v, out var outputBox, "nup");
@@ -1083,7 +1083,7 @@ internal sealed class MainWindow : Window
             Card(Stack(
                 Text("Pack NUP", 20),
                 Text("Uses the installation folder and prod.keys selected in Setup. Packing needs substantial free space and can take a long time.", 14, "#C1B7D1"),
-                base_,
+                baseGame,
                 update,
                 dlc,
                 output,
@@ -1129,9 +1129,9 @@ internal sealed class MainWindow : Window
                 AllowMultiple = false,
                 FileTypeFilter = new[] { new FilePickerFileType(title) { Patterns = extensions.Select(e => "*." + e).ToArray() } }
             });
-            var file2 = files.FirstOrDefault();
-            if (file2 != null)
-                input.Text = file2.Path.LocalPath;
+            var picked = files.FirstOrDefault();
+            if (picked != null)
+                input.Text = picked.Path.LocalPath;
         }
         var browse = Action("Browse …", Browse);
         var grid = new Grid { ColumnDefinitions = ColumnDefinitions.Parse("*,Auto"), ColumnSpacing = 10 };
@@ -1450,7 +1450,7 @@ internal sealed class MainWindow : Window
         // svhost_supported.txt holds exactly "1" after trimming.
         var renderScale = Choice(renderChoices, renderChoices.Contains(currentScale) ? currentScale : "1920x1080");
         renderScale.IsEnabled = rendererSupported;
-        var scale = Choice(new[] { "fsr", "bilinear" }, ini.Get("upscaler") ?? "fsr");
+        var upscaler = Choice(new[] { "fsr", "bilinear" }, ini.Get("upscaler") ?? "fsr");
         var shadow = Choice(new[] { "0", "2048", "3072", "4096", "off" }, ini.Get("shadow_res") ?? "0");
         var ao = Choice(new[] { "0", "1", "2", "3" }, ini.Get("ao") ?? "0");
         var indirectLight = Choice(new[] { "0", "1", "2", "3" }, ini.Get("indirect_light") ?? "0");
@@ -1554,7 +1554,7 @@ internal sealed class MainWindow : Window
                 Text("Graphics card (blank = automatic)", 14),
                 gpu,
                 Text("Upscaling", 14),
-                scale,
+                upscaler,
                 Text("FSR sharpness", 14),
                 sharpness,
                 fsr2,
@@ -1600,7 +1600,7 @@ internal sealed class MainWindow : Window
                     // below is saved either way.
                     if (File.Exists(Install.Game(state.Target)))
                         Install.SaveSettings(state.Target, fps.SelectedItem as string, size.SelectedItem as string,
-                            handheld.IsChecked == true, scale.SelectedItem as string, present.SelectedItem as string,
+                            handheld.IsChecked == true, upscaler.SelectedItem as string, present.SelectedItem as string,
                             overlay.SelectedItem as string, fullscreen.IsChecked == true, shadow.SelectedItem as string,
                             population.SelectedItem as string, noExclusives.IsChecked == true, noTradeEvo.IsChecked == true,
                             stutter.SelectedItem as string, (int)sharpness.Value, gpu.SelectedItem as string, safeSubmit.IsChecked == true,
@@ -1620,15 +1620,15 @@ internal sealed class MainWindow : Window
 
         async Task PrefillLiveSettings(string exe)
         {
-            var mine = await ProbeSettings(exe);
-            if (mine == null)
+            var probed = await ProbeSettings(exe);
+            if (probed == null)
                 return;
             void Pick(ComboBox c, string key, string[] choices)
             {
                 // Disabled combos are left alone: render scale without support, and the GPU list
                 // while probing. Only values whose source is "profile" or "default" replace what
                 // the ini supplied.
-                if (!c.IsEnabled || !mine.TryGetValue(key, out var setting) || setting.Value == "")
+                if (!c.IsEnabled || !probed.TryGetValue(key, out var setting) || setting.Value == "")
                     return;
                 if (setting.Source is not ("profile" or "default"))
                     return;
@@ -1645,7 +1645,7 @@ internal sealed class MainWindow : Window
                 new[] { "800x450", "854x480", "960x720", "1080x1920", "1200x800", "1280x720",
                         "1280x800", "1440x1080", "1600x900", "1620x1080", "1920x1080", "1920x1200",
                         "2560x1080", "2560x1440", "3440x1440", "3840x2160", "5120x1440" });
-            Pick(scale, "UPSCALER", new[] { "fsr", "bilinear" });
+            Pick(upscaler, "UPSCALER", new[] { "fsr", "bilinear" });
             Pick(present, "VK_PRESENT", new[] { "mailbox", "fifo", "immediate" });
             Pick(overlay, "PERF_OVERLAY", new[] { "off", "fps", "full" });
             Pick(shadow, "SHADOW_RES", new[] { "0", "2048", "3072", "4096", "off" });
@@ -1654,16 +1654,16 @@ internal sealed class MainWindow : Window
             Pick(population, "POPULATION", new[] { "switch", "switch2", "enhanced", "extreme" });
             Pick(peopleShown, "PEOPLE_SHOWN", new[] { "12", "24", "36", "48" });
             Pick(runAhead, "RUN_AHEAD", new[] { "0", "1", "2", "3" });
-            if (mine.TryGetValue("FULLSCREEN", out var fullscreenSetting) &&
+            if (probed.TryGetValue("FULLSCREEN", out var fullscreenSetting) &&
                 fullscreenSetting.Source is "profile" or "default" && fullscreenSetting.Value != "")
             {
                 fullscreen.IsChecked = fullscreenSetting.Value == "1";
                 size.IsEnabled = fullscreenSetting.Value != "1";
             }
-            if (mine.TryGetValue("OPERATION_MODE", out var modeSetting) &&
+            if (probed.TryGetValue("OPERATION_MODE", out var modeSetting) &&
                 modeSetting.Source is "profile" or "default" && modeSetting.Value != "")
                 handheld.IsChecked = modeSetting.Value == "handheld";
-            if (mine.TryGetValue("REPLAY_ASYNC", out var replaySetting) &&
+            if (probed.TryGetValue("REPLAY_ASYNC", out var replaySetting) &&
                 replaySetting.Source is "profile" or "default" && replaySetting.Value != "")
                 replayAsync.IsChecked = replaySetting.Value == "1";
         }

@@ -306,8 +306,8 @@ static class SelfCheck
             Pass(checkoutRejected, "build cleanup refuses Git checkouts");
             // Passing true to StartInfo is what sets VALTEREN_DECK_CONTROLS=1 in the game's
             // environment.
-            var deckArguments = Install.StartInfo(root, true).Environment;
-            Pass(deckArguments["VALTEREN_DECK_CONTROLS"] == "1",
+            var deckEnvironment = Install.StartInfo(root, true).Environment;
+            Pass(deckEnvironment["VALTEREN_DECK_CONTROLS"] == "1",
                  "Steam Deck launch enables the controller preset");
             Install.MarkPrepared(root);
             Pass(File.Exists(Install.PreparedMarker(root)), "prepared marker written for RecompLauncher");
